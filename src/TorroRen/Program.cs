@@ -99,9 +99,8 @@ internal static class Program
             Windows.ApplicationModel.PackageId id = Windows.ApplicationModel.Package.Current.Id;
             Windows.ApplicationModel.PackageVersion curVer = id.Version;
             string baseline = curVer.Major + "." + curVer.Minor + "." + curVer.Build + "." + curVer.Revision;
-            string familyName = id.FamilyName;
             string script =
-                "$n='" + PsQuote(id.Name) + "';$o='" + baseline + "';$a='shell:AppsFolder\\" + PsQuote(familyName) + "!" + AppId + "';" +
+                "$n='" + PsQuote(id.Name) + "';$o='" + baseline + "';$a='shell:AppsFolder\\" + PsQuote(id.FamilyName) + "!" + AppId + "';" +
                 "for($i=0;$i -lt 180;$i++){Start-Sleep -Seconds 2;" +
                 "$p=Get-AppxPackage -Name $n -ErrorAction SilentlyContinue|Select-Object -First 1;" +
                 "if($p -and $p.Version.ToString() -ne $o){Start-Sleep -Seconds 3;" +
